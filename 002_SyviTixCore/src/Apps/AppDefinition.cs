@@ -13,8 +13,8 @@ public sealed record AppDefinition(
     string License,
     Version MinPhp,
     bool NeedsDatabase,
-    string PublicSubfolder,
-    string AdminPath,
+    string ServeSubPath,
+    string? AdminPath,
     IReadOnlyList<AppField> Fields,
     IReadOnlyList<string> RequiredExtensions)
 {

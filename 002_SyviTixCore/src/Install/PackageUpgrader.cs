@@ -14,8 +14,7 @@ public sealed class PackageUpgrader(SynContext ctx)
 {
     /// <summary>Application packages, whose data lives outside their install directory. Database versions don't.</summary>
     public static bool CanUpgrade(PackageKind kind) =>
-        kind is PackageKind.Apache or PackageKind.Nginx or PackageKind.Php or PackageKind.PhpMyAdmin
-            or PackageKind.Node or PackageKind.Python or PackageKind.Composer;
+        kind is PackageKind.Apache or PackageKind.Nginx or PackageKind.Php or PackageKind.PhpMyAdmin;
 
     /// <summary>Catalog releases newer than the installed one that aren't installed yet, newest first.</summary>
     public IReadOnlyList<PackageRelease> NewerReleases(InstalledPackage pkg) =>

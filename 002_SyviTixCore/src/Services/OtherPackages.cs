@@ -147,11 +147,11 @@ public sealed class PhpMyAdminHandler : PackageHandler
         {
             // Keep the DocumentRoot pointing at the (possibly moved) installation.
             existing.DocumentRoot = pkg.InstallPath;
-            await Ctx.Sites.SaveAsync(existing, restart: false, rewriteVhosts: false, ct: ct);
+            await Ctx.Sites.SaveAsync(existing, createIndex: false, syncHosts: false, ct: ct);
             return;
         }
         var site = new Site { Domain = SiteDomain, DocumentRoot = pkg.InstallPath, WebServerId = webServer.Id, PhpId = php.Id };
-        await Ctx.Sites.SaveAsync(site, restart: false, rewriteVhosts: false, ct: ct);
+        await Ctx.Sites.SaveAsync(site, createIndex: false, syncHosts: false, ct: ct);
     }
 
     public override ProcessStartInfo CreateStartInfo(InstalledPackage pkg) => throw new NotSupportedException("phpMyAdmin is not a service.");

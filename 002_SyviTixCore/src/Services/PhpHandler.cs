@@ -115,6 +115,14 @@ public sealed class PhpHandler : PackageHandler
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { return null; }
     }
 
+    /// <summary>The first PHP goes on the command line when the preference asks for it.</summary>
+    public override Task AfterInstallAsync(InstalledPackage pkg, CancellationToken ct)
+    {
+        var prefs = Ctx.Store.State.Preferences;
+        if (prefs.AddPhpToPath && Ctx.Store.FindPackage(prefs.CliPhpId) is null) Ctx.CliPhp.Use(pkg);
+        return Task.CompletedTask;
+    }
+
     public override ProcessStartInfo CreateStartInfo(InstalledPackage pkg)
     {
         var psi = Psi(Path.Combine(pkg.InstallPath, "php-cgi.exe"),

@@ -6,7 +6,6 @@ using System.Text;
 using SyviTix.Core.Models;
 using SyviTix.Core.Util;
 
-public enum ServiceStatus { Stopped, Starting, Running, Stopping, Error }
 
 public sealed class ServiceRuntime
 {

@@ -30,7 +30,7 @@ public sealed partial class SiteManager
         if (string.IsNullOrWhiteSpace(site.DocumentRoot)) return "Document root is required.";
         if (site.WebServerId is null
             || _ctx.Store.FindPackage(site.WebServerId) is not { Kind:
-                    PackageKind.Apache or PackageKind.Nginx or PackageKind.OpenLiteSpeed })
+                    PackageKind.Apache or PackageKind.Nginx or PackageKind.LiteSpeed })
             return "Choose a web server (install Apache, Nginx or OpenLiteSpeed first).";
         if (site.PhpId is not null
             && _ctx.Store.FindPackage(site.PhpId) is not { Kind: PackageKind.Php })
