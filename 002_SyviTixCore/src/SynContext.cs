@@ -24,6 +24,7 @@ public sealed class SynContext
         Certificates = new CertificateManager(paths);
         Sites = new SiteManager(this);
         CliPhp = new Cli.CliPhp(this);
+        Apps = new Apps.AppInstaller(this);
         _handlers = new PackageHandler[]
         {
             new ApacheHandler(this), new NginxHandler(this), new LiteSpeedHandler(this), new PhpHandler(this),
@@ -40,6 +41,7 @@ public sealed class SynContext
     public CertificateManager Certificates { get; }
     public SiteManager Sites { get; }
     public Cli.CliPhp CliPhp { get; }
+    public Apps.AppInstaller Apps { get; }
 
     /// <summary>The handler of a package kind; every kind in <see cref="PackageKindInfo.All"/> has one.</summary>
     public PackageHandler Handler(PackageKind kind) => _handlers[kind];

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using SyviTix.Core.Catalog;
+using SyviTix.Core.Util;
 
 namespace SyviTix.Core.Updates;
 
@@ -25,43 +26,19 @@ public sealed class UpdateService(AppPaths paths, string feed = "https://release
     /// <summary>Downloads the installer into Downloads and returns its path; a wrong SHA-256 leaves no file.</summary>
     public async Task<string> DownloadAsync(UpdateManifest manifest, IProgress<double>? progress, CancellationToken ct = default)
     {
-        Directory.CreateDirectory(paths.Downloads);
         var dest = Path.Combine(paths.Downloads, Path.GetFileName(new Uri(manifest.Url).AbsolutePath));
-        var part = dest + ".part";
-        try
+        await HttpDownload.SaveAsync(manifest.Url, dest, progress, ct);
+        if (!string.IsNullOrWhiteSpace(manifest.Sha256))
         {
-            using var response = await CatalogService.Http.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead, ct);
-            response.EnsureSuccessStatusCode();
-            var total = response.Content.Headers.ContentLength;
-            await using (var src = await response.Content.ReadAsStreamAsync(ct))
-            await using (var file = File.Create(part))
+            string hash;
+            await using (var file = File.OpenRead(dest)) hash = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
+            if (!hash.Equals(manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                var buffer = new byte[64 * 1024];
-                long read = 0;
-                int n;
-                while ((n = await src.ReadAsync(buffer, ct)) > 0)
-                {
-                    await file.WriteAsync(buffer.AsMemory(0, n), ct);
-                    read += n;
-                    if (total is > 0) progress?.Report((double)read / total.Value);
-                }
+                File.Delete(dest);
+                throw new InvalidDataException($"The download of SyviTix {manifest.Version} is damaged (its SHA-256 does not match).");
             }
-
-            if (!string.IsNullOrWhiteSpace(manifest.Sha256))
-            {
-                await using var file = File.OpenRead(part);
-                var hash = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
-                if (!hash.Equals(manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException($"The download of SyviTix {manifest.Version} is damaged (its SHA-256 does not match).");
-            }
-
-            File.Move(part, dest, overwrite: true);
-            progress?.Report(1);
-            return dest;
         }
-        finally
-        {
-            if (File.Exists(part)) File.Delete(part);
-        }
+        progress?.Report(1);
+        return dest;
     }
 }
