@@ -75,7 +75,7 @@ public sealed class AppInstallViewModel : ObservableObject
     public IReadOnlyList<InstalledPackage> DbServers { get; }
 
     public bool NeedsTitle => App.Fields.Contains(AppField.SiteTitle);
-    public bool NeedsAdmin => App.Fields.Contains(AppField.AdminAccount);
+    public bool NeedsAdmin => App.Fields.Contains(AppField.AdminUser);
     public bool NeedsDatabase => App.NeedsDatabase;
     public bool NeedsPackageFile => App.ManualDownloadPage is not null;
 

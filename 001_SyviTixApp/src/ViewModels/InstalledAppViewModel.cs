@@ -7,7 +7,6 @@ using SyviTix.Core.Apps;
 using SyviTix.Core.Install;
 using SyviTix.Core.Models;
 using SyviTix.Core.Services;
-using SyviTix.Core.Templates;
 using MessageBox = System.Windows.MessageBox;
 
 namespace SyviTix.App.ViewModels;

@@ -66,7 +66,7 @@ public sealed class ServiceItemViewModel : ObservableObject
         PackageKind.PostgreSql => "Pg",
         PackageKind.MongoDb => "Mg",
         PackageKind.PhpMyAdmin => "pma",
-        PackageKind.Compass => "Cmp",
+        PackageKind.MongoCompass => "Cmp",
         _ => "?"
     };
 
@@ -84,7 +84,7 @@ public sealed class ServiceItemViewModel : ObservableObject
             $"HTTP {Package.Port} · HTTPS {Package.SslPort}",
         PackageKind.Php => $"FastCGI 127.0.0.1:{Package.Port}",
         PackageKind.PhpMyAdmin => "Web app",
-        PackageKind.Compass => "Desktop app",
+        PackageKind.MongoCompass => "Desktop app",
         _ => $"127.0.0.1:{Package.Port}"
     };
 
@@ -225,7 +225,7 @@ public sealed class ServiceItemViewModel : ObservableObject
 
     private void OpenSite()
     {
-        if (Package.Kind == PackageKind.Compass)
+        if (Package.Kind == PackageKind.MongoCompass)
         {
             CompassHandler.Launch(_ctx, Package);
             return;

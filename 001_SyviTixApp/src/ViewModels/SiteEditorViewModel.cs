@@ -25,7 +25,7 @@ public sealed class SiteEditorViewModel : ObservableObject
         // The first option is always the static choice with no package, so PhpOptions is never
         // empty and index 0 is a safe fallback. Installed PHP versions follow, newest first.
         PhpOptions = new[] { new PhpOption(null, "None (static files)") }
-            .Concat(ctx.Store.PackagesOf(PackageKind.PHP)
+            .Concat(ctx.Store.PackagesOf(PackageKind.Php)
                 .OrderByDescending(p => CatalogService.ParseVersion(p.Version))
                 .Select(p => new PhpOption(p, "PHP " + p.Version)))
             .ToList();
@@ -101,7 +101,7 @@ public sealed class SiteEditorViewModel : ObservableObject
         }
     }
 
-    public string? ServerNote => Server?.Kind == PackageKind.OpenLiteSpeed
+    public string? ServerNote => Server?.Kind == PackageKind.LiteSpeed
         ? $"OpenLiteSpeed runs in Docker with its own PHP {LiteSpeedHandler.BundledPhp(Server)} (lsphp), so the PHP choice is ignored. " +
           "Reach SyviTix databases from the site at host.docker.internal. Docker Desktop must be running."
         : null;

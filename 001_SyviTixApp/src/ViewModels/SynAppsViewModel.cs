@@ -146,7 +146,7 @@ public sealed class SynAppsViewModel : ObservableObject
         // Any installed Apache or Nginx package satisfies the web-server requirement.
         if (!_ctx.Store.State.Packages.Any(p => p.Kind is PackageKind.Apache or PackageKind.Nginx))
             missing.Add("a web server (Apache or Nginx)");
-        if (!_ctx.Store.PackagesOf(PackageKind.PHP).Any()) missing.Add("PHP");
+        if (!_ctx.Store.PackagesOf(PackageKind.Php).Any()) missing.Add("PHP");
         if (app.NeedsDatabase && !_ctx.Apps.Db.Servers.Any()) missing.Add("MariaDB or MySQL");
 
         if (missing.Count > 0)

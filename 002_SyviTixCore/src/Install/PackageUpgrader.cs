@@ -86,7 +86,7 @@ public sealed class PackageUpgrader(SynContext ctx)
         return pkg;
     }
     
-    private static readonly string[] PhpSettings =
+    public static readonly string[] PhpSettings =
     [
         "memory_limit", "upload_max_filesize", "post_max_size", "max_execution_time", "max_input_time",
         "max_input_vars", "date.timezone", "error_reporting", "display_errors", "display_startup_errors",
