@@ -7,12 +7,8 @@ public class AppTests
 {
     private static readonly AppDefinition WordPress = AppCatalog.Find("wordpress")!;
 
-    private static string WordPressZip()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "tests", "data", "wordpress.zip"))) return Path.Combine(dir.FullName, "tests", "data", "wordpress.zip");
-        throw new FileNotFoundException("tests/data/wordpress.zip: .ci/run makes it from Debian's wordpress package.");
-    }
+    /// <summary>.ci/run makes it from Debian's wordpress package.</summary>
+    private static string WordPressZip() => TestRoot.InRepo(Path.Combine("tests", "data", "wordpress.zip"));
 
     private static async Task<(InstalledPackage Web, InstalledPackage Php, InstalledPackage Db)> StackAsync(TestRoot root, string php = "8.3.14") =>
         (await root.AddAsync(PackageKind.Nginx, "1.26.2", TestRoot.FreePort(), TestRoot.FreePort()),

@@ -6,7 +6,6 @@ using SyviTix.Core.Catalog;
 using SyviTix.Core.Install;
 using SyviTix.Core.Models;
 using SyviTix.Core.Services;
-using SyviTix.Core.Sites;
 using SyviTix.Core.Util;
 
 namespace SyviTix.Core.Apps;
@@ -40,17 +39,12 @@ public sealed class AppInstaller
     public string? Validate(AppInstallRequest r)
     {
         var app = r.App;
-        if (SiteManager.ValidateHost(r.Domain) is { } hostError) return hostError;
-        var domain = r.Domain.Trim().ToLowerInvariant();
-        if (_ctx.Store.State.Sites.FirstOrDefault(s => s.AllHostNames.Any(h => h.Equals(domain, StringComparison.OrdinalIgnoreCase))) is { } other)
-            return $"'{domain}' is already used by {other.Domain}.";
-        if (string.IsNullOrWhiteSpace(r.InstallPath)) return "Choose a folder to install into.";
+        // The site it becomes: host names, clashes with other sites, web server and PHP.
+        var site = new Site { Domain = r.Domain.Trim().ToLowerInvariant(), DocumentRoot = r.InstallPath, WebServerId = r.WebServerId, PhpId = r.PhpId };
+        if (_ctx.Sites.Validate(site) is { } siteError) return siteError;
         if (Directory.Exists(r.InstallPath) && Directory.EnumerateFileSystemEntries(r.InstallPath).Any())
             return $"The folder {r.InstallPath} is not empty. Choose an empty or new folder.";
-        if (_ctx.Store.FindPackage(r.WebServerId) is not { } web || !PackageKindInfo.IsWebServer(web.Kind))
-            return "Choose a web server (install Apache or Nginx first).";
-        if (_ctx.Store.FindPackage(r.PhpId) is not { Kind: PackageKind.Php } php)
-            return "Choose a PHP version (install PHP first).";
+        var php = _ctx.Store.FindPackage(r.PhpId)!;
         if (CatalogService.ParseVersion(php.Version) < app.MinPhp)
             return $"{app.Name} needs PHP {app.MinPhp} or newer; PHP {php.Version} is selected.";
         if (app.NeedsDatabase && _ctx.Store.FindPackage(r.DbServerId) is not { Kind: PackageKind.MariaDb or PackageKind.MySql })

@@ -6,7 +6,6 @@ using System.Text;
 using SyviTix.Core.Models;
 using SyviTix.Core.Util;
 
-
 public sealed class ServiceRuntime
 {
     internal Process? Process;
