@@ -14,9 +14,10 @@ public sealed class SynContext
     public SynContext(AppPaths paths)
     {
         Paths = paths;
-        // Servers and PHP are pointed at these folders (tmpdir, sys_temp_dir, cacert.pem) but do not create them.
+        // Servers and PHP are pointed at these folders (tmpdir, sys_temp_dir, cacert.pem, the localhost root) but do not create them.
         Directory.CreateDirectory(paths.Temp);
         Directory.CreateDirectory(paths.Ssl);
+        Directory.CreateDirectory(paths.DefaultWww);
         Store = new StateStore(paths);
         Catalog = new CatalogService(paths);
         Services = new ServiceManager(this);

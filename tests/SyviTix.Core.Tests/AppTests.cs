@@ -16,11 +16,12 @@ public class AppTests
          await root.AddAsync(PackageKind.MariaDb, "11.4.4", TestRoot.FreePort()));
 
     private static AppInstallRequest Request(TestRoot root, (InstalledPackage Web, InstalledPackage Php, InstalledPackage Db) s,
-        AppDefinition? app = null, string domain = "blog.test", string? path = null, string user = "admin", string? file = null) => new()
+        AppDefinition? app = null, string domain = "blog.test", string? path = null, string user = "admin", string? file = null,
+        bool zip = true, bool ssl = false) => new()
     {
         App = app ?? WordPress, Release = new AppRelease("wordpress", "6.1", null), Domain = domain,
         InstallPath = path ?? Path.Combine(root.Ctx.Paths.Www, "blog"), WebServerId = s.Web.Id, PhpId = s.Php.Id, DbServerId = s.Db.Id,
-        PackageFile = file ?? WordPressZip(), SiteTitle = "Tea Blog", AdminUser = user, AdminPassword = "Secret-123", AdminEmail = "admin@blog.test"
+        PackageFile = zip ? file ?? WordPressZip() : null, Ssl = ssl, SiteTitle = "Tea Blog", AdminUser = user, AdminPassword = "Secret-123", AdminEmail = "admin@blog.test"
     };
 
     [Fact]
@@ -39,11 +40,16 @@ public class AppTests
         File.WriteAllText(Path.Combine(full, "x"), "");
 
         Assert.Null(apps.Validate(Request(root, s, file: full + "/x")));
+        Assert.Equal("Domain is required.", apps.Validate(Request(root, s, domain: " ")));
         Assert.Equal("'bad_host' is not a valid host name.", apps.Validate(Request(root, s, domain: "bad_host")));
         Assert.Equal("'taken.test' is already used by shop.test.", apps.Validate(Request(root, s, domain: "Taken.test")));
         Assert.Contains("is not empty", apps.Validate(Request(root, s, path: full)));
         Assert.Contains("admin user", apps.Validate(Request(root, s, user: " ")));
         Assert.Contains("needs PHP 8.1", apps.Validate(Request(root, s, app: AppCatalog.Find("joomla"))));
+        var php8 = new InstalledPackage { Id = "php8", Kind = PackageKind.Php, Version = "8.3.14" };
+        root.Ctx.Store.State.Packages.Add(php8);
+        Assert.Equal("Could not find a download of Joomla; check the connection and try again.",
+            apps.Validate(Request(root, (web, php8, db), app: AppCatalog.Find("joomla"), zip: false)));
         var phpbb = AppCatalog.Find("phpbb")!;
         Assert.Contains("phpbb.com/downloads", apps.Validate(Request(root, s, app: phpbb, file: Path.Combine(root.Dir, "none.zip"))));
         File.WriteAllText(Path.Combine(root.Dir, "phpBB.zip"), "");
@@ -54,15 +60,15 @@ public class AppTests
     }
 
     [Fact]
-    public async Task WordPress_is_installed_from_a_zip_and_removed_with_everything_it_made()
+    public async Task WordPress_is_installed_from_a_zip_with_https_and_removed_with_everything_it_made()
     {
         using var root = new TestRoot();
         var s = await StackAsync(root);
         var apps = root.Ctx.Apps;
 
-        var app = await apps.InstallAsync(Request(root, s), null, default);
+        var app = await apps.InstallAsync(Request(root, s, ssl: true), null, default);
 
-        Assert.Contains("<title>Tea Blog", await TestRoot.GetAsync(s.Web.Port, $"blog.test:{s.Web.Port}"));
+        Assert.Contains("<title>Tea Blog", await TestRoot.GetAsync(s.Web.SslPort, $"blog.test:{s.Web.SslPort}", https: true));
         Assert.Equal(s.Db.Id, app.DbServerId);
         Assert.True(await apps.Db.DatabaseExistsAsync(s.Db, app.DbName!));
         Assert.Equal("admin", app.AdminUser);

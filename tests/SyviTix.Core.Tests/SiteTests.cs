@@ -21,6 +21,7 @@ public class SiteTests
         await root.Ctx.Services.StartAllAsync();
 
         Assert.True(root.Ctx.Services.IsRunning(nginx.Id), root.Ctx.Services.Runtime(nginx.Id).Message);
+        Assert.Contains("Index of /", await TestRoot.GetAsync(nginx.Port, "localhost"));
         var page = await TestRoot.GetAsync(nginx.Port, "www.shop.test");
         Assert.Contains("<h1>shop.test</h1>", page);
         Assert.Contains("Served by SyviTix with PHP <code>8.", page);

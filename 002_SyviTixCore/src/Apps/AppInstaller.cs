@@ -56,6 +56,8 @@ public sealed class AppInstaller
         if (app.ManualDownloadPage is not null
             && (r.PackageFile is null || !r.PackageFile.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) || !File.Exists(r.PackageFile)))
             return $"Download {app.Name} from {app.ManualDownloadPage} and choose the .zip you saved.";
+        if (r.PackageFile is null && r.Release.DownloadUrl is null && !ComposerProjects.ContainsKey(app.Id))
+            return $"Could not find a download of {app.Name}; check the connection and try again.";
         return null;
     }
 
@@ -215,6 +217,7 @@ public sealed class AppInstaller
 
         progress?.Report(new InstallProgress($"Creating the {r.App.Name} project with Composer (this takes a few minutes)…"));
         var version = r.Release.Version == "latest" ? "" : " " + r.Release.Version;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(r.InstallPath))!);   // Composer's working folder
         await PhpAsync(php, $"{Q(composer)} create-project --no-interaction --prefer-dist {ComposerProjects[r.App.Id]} {Q(r.InstallPath)}{version}",
             Path.GetDirectoryName(Path.GetFullPath(r.InstallPath))!, ct);
         if (r.App.Id == "drupal")
@@ -237,6 +240,12 @@ public sealed class AppInstaller
                     .Replace("'database_name_here'", Php(a.DbName!)).Replace("'username_here'", Php(a.DbUser!))
                     .Replace("'password_here'", Php(a.DbPassword!)).Replace("'localhost'", Php($"{dbHost}:{dbPort}"));
                 config = Regex.Replace(config, "'put your unique phrase here'", _ => Php(Salt()));
+                // The install step below goes over http; an HTTPS site must still know its https address.
+                if (r.Ssl)
+                {
+                    var url = Php(_ctx.Sites.Url(_ctx.Store.State.Sites.First(s => s.Id == a.SiteId)).TrimEnd('/'));
+                    config = new Regex(@"<\?php").Replace(config, $"<?php\ndefine('WP_HOME', {url});\ndefine('WP_SITEURL', {url});", 1);
+                }
                 File.WriteAllText(Path.Combine(dir, "wp-config.php"), config);
 
                 // Its install step, over HTTP to the web server with the site's Host header.

@@ -174,6 +174,8 @@ public sealed class PackageInstaller(SynContext ctx)
             }
         }
 
+        // Windows refuses to rename a file that is still open.
+        await file.DisposeAsync().ConfigureAwait(false);
         File.Move(part, dest, overwrite: true);
         return dest;
     }

@@ -25,6 +25,8 @@ public sealed partial class SiteManager
 
     public string? Validate(Site site)
     {
+        // AllHostNames leaves a blank domain out, so the domain is checked on its own first.
+        if (ValidateHost(site.Domain) is { } domainError) return domainError;
         foreach (var h in site.AllHostNames)
             if (ValidateHost(h) is { } e) return e;
         if (string.IsNullOrWhiteSpace(site.DocumentRoot)) return "Document root is required.";
