@@ -38,7 +38,14 @@ public partial class App : Application
         MainWindow = _window;
         _window.HiddenToTray += (_, _) =>
             _tray?.ShowBalloonTip(3000, "SyviTix", "SyviTix keeps running here. Double-click to open it.", Forms.ToolTipIcon.Info);
-        _window.ExternalCloseRequested += (_, _) => ExitApplication();
+        // WPF is still inside Closing here and refuses a Close until it has returned.
+        _window.ExternalCloseRequested += (_, _) => Dispatcher.InvokeAsync(ExitApplication);
+        // A user close with "keep in the tray" off: the window is gone, so SyviTix ends too.
+        _window.Closed += (_, _) =>
+        {
+            _window = null;
+            ExitApplication();
+        };
         CreateTray();
 
         var prefs = _ctx.Store.State.Preferences;

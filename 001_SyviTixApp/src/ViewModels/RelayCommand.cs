@@ -1,6 +1,9 @@
 namespace SyviTix.App.ViewModels;
 
-/// <summary>A command running an action; whether it can run is re-queried through WPF's CommandManager.</summary>
+/// <summary>
+/// A command running an action; whether it can run is re-queried through WPF's CommandManager. A
+/// failure is shown with <see cref="Ui.Error"/>.
+/// </summary>
 public sealed class RelayCommand : ICommand
 {
     private readonly Action<object?> _execute;
@@ -22,5 +25,9 @@ public sealed class RelayCommand : ICommand
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
 
-    public void Execute(object? parameter) => _execute(parameter);
+    public void Execute(object? parameter)
+    {
+        try { _execute(parameter); }
+        catch (Exception ex) { Ui.Error(ex.Message); }
+    }
 }

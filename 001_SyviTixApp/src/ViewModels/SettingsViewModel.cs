@@ -133,8 +133,6 @@ public sealed class SettingsViewModel : ObservableObject
 
     public string LicenseKey { get => _licenseKey; set => Set(ref _licenseKey, value); }
     public string LicenseMessage => _license.Message;
-    public SyviTix.Core.Licensing.LicenseState LicenseState => _license.State;
-    public bool IsPremium => _license.IsPremium;
 
     public bool IsCaTrusted => _ctx.Certificates.IsCaTrusted();
     public string CaFile => _ctx.Certificates.CaCertFile;
@@ -176,8 +174,6 @@ public sealed class SettingsViewModel : ObservableObject
         Prefs.LicenseKey = key;
         _ctx.Store.Save();
         OnPropertyChanged(nameof(LicenseMessage));
-        OnPropertyChanged(nameof(LicenseState));
-        OnPropertyChanged(nameof(IsPremium));
         OnPropertyChanged(nameof(Info));
     }
 
