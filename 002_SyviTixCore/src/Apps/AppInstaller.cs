@@ -217,9 +217,10 @@ public sealed class AppInstaller
 
         progress?.Report(new InstallProgress($"Creating the {r.App.Name} project with Composer (this takes a few minutes)…"));
         var version = r.Release.Version == "latest" ? "" : " " + r.Release.Version;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(r.InstallPath))!);   // Composer's working folder
+        // Composer runs in the install folder's parent, which a fresh data root does not have yet.
+        var parent = Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(r.InstallPath))!).FullName;
         await PhpAsync(php, $"{Q(composer)} create-project --no-interaction --prefer-dist {ComposerProjects[r.App.Id]} {Q(r.InstallPath)}{version}",
-            Path.GetDirectoryName(Path.GetFullPath(r.InstallPath))!, ct);
+            parent, ct);
         if (r.App.Id == "drupal")
             await PhpAsync(php, $"{Q(composer)} require --no-interaction drush/drush", r.InstallPath, ct);
     }
@@ -232,6 +233,8 @@ public sealed class AppInstaller
         var dir = r.InstallPath;
         var dbHost = "127.0.0.1";
         var dbPort = db?.Port ?? 3306;
+        // The site's address, without its trailing slash, as the app is to link to itself.
+        var url = _ctx.Sites.Url(_ctx.Store.State.Sites.First(s => s.Id == a.SiteId)).TrimEnd('/');
         switch (r.App.Id)
         {
             case "wordpress":
@@ -242,10 +245,7 @@ public sealed class AppInstaller
                 config = Regex.Replace(config, "'put your unique phrase here'", _ => Php(Salt()));
                 // The install step below goes over http; an HTTPS site must still know its https address.
                 if (r.Ssl)
-                {
-                    var url = Php(_ctx.Sites.Url(_ctx.Store.State.Sites.First(s => s.Id == a.SiteId)).TrimEnd('/'));
-                    config = new Regex(@"<\?php").Replace(config, $"<?php\ndefine('WP_HOME', {url});\ndefine('WP_SITEURL', {url});", 1);
-                }
+                    config = new Regex(@"<\?php").Replace(config, $"<?php\ndefine('WP_HOME', {Php(url)});\ndefine('WP_SITEURL', {Php(url)});", 1);
                 File.WriteAllText(Path.Combine(dir, "wp-config.php"), config);
 
                 // Its install step, over HTTP to the web server with the site's Host header.
@@ -282,7 +282,7 @@ public sealed class AppInstaller
                     : File.Exists(Path.Combine(dir, ".env.example")) ? File.ReadAllText(Path.Combine(dir, ".env.example")) : "";
                 foreach (var (key, value) in new[]
                          {
-                             ("APP_NAME", "\"" + r.SiteTitle.Replace("\"", "") + "\""), ("APP_URL", _ctx.Sites.Url(_ctx.Store.State.Sites.First(s => s.Id == a.SiteId)).TrimEnd('/')),
+                             ("APP_NAME", "\"" + r.SiteTitle.Replace("\"", "") + "\""), ("APP_URL", url),
                              ("DB_CONNECTION", "mysql"), ("DB_HOST", dbHost), ("DB_PORT", dbPort.ToString()),
                              ("DB_DATABASE", a.DbName!), ("DB_USERNAME", a.DbUser!), ("DB_PASSWORD", a.DbPassword!)
                          })
