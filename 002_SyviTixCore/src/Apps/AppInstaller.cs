@@ -126,7 +126,7 @@ public sealed class AppInstaller
 
             // 6. The app's own installer.
             progress?.Report(new InstallProgress("Running the " + app.Name + " installer…"));
-            await RunAppInstallerAsync(r, record, php, web, db, ct);
+            await RunAppInstallerAsync(r, record, site, php, web, db, ct);
 
             // 7. The record.
             _ctx.Store.State.Apps.Add(record);
@@ -227,14 +227,14 @@ public sealed class AppInstaller
 
     // --- The apps' own installers ---
 
-    private async Task RunAppInstallerAsync(AppInstallRequest r, InstalledApp a, InstalledPackage php, InstalledPackage web,
+    private async Task RunAppInstallerAsync(AppInstallRequest r, InstalledApp a, Site site, InstalledPackage php, InstalledPackage web,
         InstalledPackage? db, CancellationToken ct)
     {
         var dir = r.InstallPath;
         var dbHost = "127.0.0.1";
         var dbPort = db?.Port ?? 3306;
         // The site's address, without its trailing slash, as the app is to link to itself.
-        var url = _ctx.Sites.Url(_ctx.Store.State.Sites.First(s => s.Id == a.SiteId)).TrimEnd('/');
+        var url = _ctx.Sites.Url(site).TrimEnd('/');
         switch (r.App.Id)
         {
             case "wordpress":
@@ -249,7 +249,7 @@ public sealed class AppInstaller
                 File.WriteAllText(Path.Combine(dir, "wp-config.php"), config);
 
                 // Its install step, over HTTP to the web server with the site's Host header.
-                var host = r.Domain.Trim().ToLowerInvariant() + (web.Port == 80 ? "" : ":" + web.Port);
+                var host = site.Domain + (web.Port == 80 ? "" : ":" + web.Port);
                 using var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{web.Port}/wp-admin/install.php?step=2")
                 {
                     Content = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -329,7 +329,7 @@ public sealed class AppInstaller
                             cookie_secure: false
                             server_protocol: http://
                             force_server_vars: false
-                            server_name: {r.Domain.Trim().ToLowerInvariant()}
+                            server_name: {site.Domain}
                             server_port: {web.Port}
                             script_path: /
                     """);
