@@ -47,6 +47,25 @@ public class SiteTests
         Assert.False(File.Exists(conf));
     }
 
+    [Fact]
+    public async Task Deleting_a_site_with_its_files_deletes_only_folders_inside_www()
+    {
+        using var root = new TestRoot();
+        var nginx = await root.AddAsync(PackageKind.Nginx, "1.26.2", TestRoot.FreePort());
+        var www = root.Ctx.Paths.Www;
+        Site inside = new() { Domain = "in.test", DocumentRoot = Path.Combine(www, "in"), WebServerId = nginx.Id },
+            sibling = new() { Domain = "old.test", DocumentRoot = www + "-old", WebServerId = nginx.Id },
+            whole = new() { Domain = "all.test", DocumentRoot = www, WebServerId = nginx.Id };
+        foreach (var site in new[] { inside, sibling, whole }) await root.Ctx.Sites.SaveAsync(site);
+
+        await root.Ctx.Sites.DeleteAsync(sibling, deleteFiles: true);
+        await root.Ctx.Sites.DeleteAsync(whole, deleteFiles: true);
+        Assert.True(Directory.Exists(sibling.DocumentRoot));
+        Assert.True(Directory.Exists(inside.DocumentRoot));
+        await root.Ctx.Sites.DeleteAsync(inside, deleteFiles: true);
+        Assert.False(Directory.Exists(inside.DocumentRoot));
+    }
+
     private static string[] Names(string certFile) =>
         [.. X509Certificate2.CreateFromPem(File.ReadAllText(certFile)).Extensions.OfType<X509SubjectAlternativeNameExtension>()
             .Single().EnumerateDnsNames().Order()];

@@ -44,6 +44,29 @@ public class UpgradeTests
     }
 
     [Fact]
+    public async Task A_new_php_that_does_not_start_hands_the_ports_and_sites_back()
+    {
+        using var root = new TestRoot();
+        using var server = new FileServer();
+        var old = await root.AddAsync(PackageKind.Php, "8.2.26", TestRoot.FreePort());
+        var site = new Site { Domain = "a.test", PhpId = old.Id };
+        root.Ctx.Store.State.Sites.Add(site);
+        var oldPort = old.Port;
+        Assert.True(await root.Ctx.Services.StartAsync(old.Id));
+        var staging = Path.Combine(root.Dir, "php-new");
+        TestRoot.CopyDir(TestRoot.Stubs("php"), staging);
+        File.WriteAllText(Path.Combine(staging, "php-cgi.exe"), "#!/bin/sh\nexit 1\n");
+        var url = server.Serve("php-8.3.14.zip", File.ReadAllBytes(root.Zip(staging, "php")));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            new PackageUpgrader(root.Ctx).UpgradeAsync(old, new PackageRelease(PackageKind.Php, "8.3.14", url), removeOld: true));
+
+        var saved = new StateStore(root.Ctx.Paths).State;
+        Assert.Equal(oldPort, saved.Packages.Single(p => p.Id == old.Id).Port);
+        Assert.Equal(old.Id, saved.Sites.Single().PhpId);
+    }
+
+    [Fact]
     public async Task PhpMyAdmin_gets_its_site_and_lists_every_database_server()
     {
         using var root = new TestRoot();

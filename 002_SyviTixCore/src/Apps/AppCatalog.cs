@@ -24,7 +24,7 @@ public static class AppCatalog
         new AppDefinition("laravel", "Laravel", "Frameworks",
             "A PHP framework for web applications, set up with a MariaDB/MySQL database and migrated, ready for code.",
             "https://laravel.com/", "MIT", new Version(8, 2), true,
-            ServeSubPath: "public", AdminPath: null, new[] { default(AppField) },
+            ServeSubPath: "public", AdminPath: null, Array.Empty<AppField>(),
             RequiredExtensions: new[] { "pdo_mysql", "mbstring", "openssl", "fileinfo", "curl", "zip" }),
         new AppDefinition("joomla", "Joomla", "Blogs and CMS",
             "A flexible content management system with built-in multilingual support, users and access control.",
@@ -141,9 +141,10 @@ public static class AppCatalog
                     }
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or InvalidOperationException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or JsonException or KeyNotFoundException or InvalidOperationException)
+                                   && !ct.IsCancellationRequested)
         {
-            // Fall through to the hardcoded fallback below.
+            // Fall through to the hardcoded fallback below; the caller's own cancel propagates.
         }
 
         // WordPress is the only app with a fixed fallback download link. Every other app gets

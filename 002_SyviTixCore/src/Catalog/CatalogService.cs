@@ -385,8 +385,10 @@ public sealed class CatalogService
         try
         {
             Directory.CreateDirectory(_paths.Config);
-            File.WriteAllText(_paths.CatalogCacheFile,
-                JsonSerializer.Serialize(_cache.ToDictionary(k => k.Key, v => v.Value), StateStore.Json));
+            // Parallel refreshes take turns writing the shared file.
+            lock (_cache)
+                File.WriteAllText(_paths.CatalogCacheFile,
+                    JsonSerializer.Serialize(_cache.ToDictionary(k => k.Key, v => v.Value), StateStore.Json));
         }
         catch
         {

@@ -63,9 +63,20 @@ public sealed class PackageUpgrader(SynContext ctx)
             progress?.Report(new InstallProgress("Switching to " + pkg.DisplayName + "…"));
             await ctx.Services.StopAsync(old.Id);
             if (!await ctx.Services.StartAsync(pkg.Id))
+            {
+                // The old package gets its ports and sites back.
+                (pkg.Port, old.Port) = (old.Port, pkg.Port);
+                (pkg.SslPort, old.SslPort) = (old.SslPort, pkg.SslPort);
+                foreach (var s in ctx.Store.State.Sites)
+                {
+                    if (s.WebServerId == pkg.Id) s.WebServerId = old.Id;
+                    if (s.PhpId == pkg.Id) s.PhpId = old.Id;
+                }
+                ctx.Store.Save();
                 throw new InvalidOperationException(
                     $"{pkg.DisplayName} is installed but did not start: {ctx.Services.Runtime(pkg.Id).Message}\n" +
                     $"{old.DisplayName} is still installed; start it again from the Services page if needed.");
+            }
         }
 
         foreach (var server in ctx.Store.State.Packages.Where(p => PackageKindInfo.IsWebServer(p.Kind)))

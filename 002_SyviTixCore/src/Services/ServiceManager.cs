@@ -51,7 +51,7 @@ public sealed class ServiceManager(SynContext ctx)
     /// <summary>Databases and cache before Apache. Groups keep their relative order within a level.</summary>
     private static int StartOrder(PackageKind k) => k switch
     {
-        PackageKind.MariaDb or PackageKind.MySql or PackageKind.Redis => 0,
+        PackageKind.MariaDb or PackageKind.MySql or PackageKind.PostgreSql or PackageKind.MongoDb or PackageKind.Redis => 0,
         PackageKind.Php => 1,          // PHP-FPM should be up before the web server routes to it.
         _ => 2,
     };
@@ -212,6 +212,7 @@ public sealed class ServiceManager(SynContext ctx)
             }
 
             rt.Process = null;
+            process.Dispose();
             Set(id, rt, ServiceStatus.Stopped);
         }
         finally { rt.Gate.Release(); }

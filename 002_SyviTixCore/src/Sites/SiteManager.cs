@@ -54,7 +54,7 @@ public sealed partial class SiteManager
         // Aliases equal to the domain or to each other are dropped, so AllHostNames holds each
         // name once before validation.
         site.Aliases = [.. site.Aliases.Select(a => a.Trim().ToLowerInvariant()).Where(a => a.Length > 0 && a != site.Domain).Distinct()];
-        site.DocumentRoot = Path.GetFullPath(site.DocumentRoot.Trim());
+        if (!string.IsNullOrWhiteSpace(site.DocumentRoot)) site.DocumentRoot = Path.GetFullPath(site.DocumentRoot.Trim());
         var error = Validate(site);
         if (error is not null) throw new InvalidOperationException(error);
 
@@ -77,10 +77,11 @@ public sealed partial class SiteManager
     {
         _ctx.Store.State.Sites.RemoveAll(s => s.Id == site.Id);
         _ctx.Store.Save();
-        // Files are deleted only when the document root lies under the Www directory, so roots
-        // elsewhere are kept.
+        // Files are deleted only when the document root lies inside the Www directory, so roots
+        // elsewhere, and Www itself, are kept.
         if (deleteFiles && Directory.Exists(site.DocumentRoot)
-            && site.DocumentRoot.StartsWith(_ctx.Paths.Www, StringComparison.OrdinalIgnoreCase))
+            && Path.TrimEndingDirectorySeparator(Path.GetFullPath(site.DocumentRoot))
+                .StartsWith(_ctx.Paths.Www + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             Directory.Delete(site.DocumentRoot, true);
         await ApplyAsync(phpId: null);
         await SyncHostsAsync();
