@@ -207,8 +207,11 @@ public sealed class AppInstallViewModel : ObservableObject
 
     // ------------------------------------------------------------- methods
 
-    private async Task LoadReleaseAsync() =>
-        Release = await AppCatalog.LatestAsync(App);
+    private async Task LoadReleaseAsync()
+    {
+        try { Release = await AppCatalog.LatestAsync(App); }
+        catch (Exception ex) { Error = "Could not look up the latest version: " + ex.Message; }
+    }
 
     private async Task InstallAsync()
     {

@@ -149,6 +149,8 @@ public sealed class PackageFamilyViewModel : ObservableObject
             // Reset runs on every outcome (success, cancel, failure) so the bar and commands never
             // stay stuck busy.
             IsBusy = false;
+            _cts.Dispose();
+            _cts = null;
             IsIndeterminate = false;
             Progress = 0;
             UpdateInstalled();

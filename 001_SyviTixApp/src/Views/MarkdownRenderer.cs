@@ -26,7 +26,7 @@ public static class MarkdownRenderer
 
     private static readonly Regex Bullet = new(@"^(?<indent>\s*)[-*+]\s+(?<text>.*)$", RegexOptions.Compiled);
     private static readonly Regex Numbered = new(@"^(?<indent>\s*)\d+[.)]\s+(?<text>.*)$", RegexOptions.Compiled);
-    private static readonly Regex Heading = new(@"^(?<hashes>#{1,6})\s+(?<text>.+?)\s*#*\s*$", RegexOptions.Compiled);
+    private static readonly Regex Heading = new(@"^(?<hashes>#{1,6})\s+(?<text>.+?)(?:\s+#+)?\s*$", RegexOptions.Compiled);
 
     public static FlowDocument Render(
         string markdown,
