@@ -349,8 +349,7 @@ public sealed class AppInstaller
         if (code != 0) throw new InvalidOperationException("The app's installer failed:\n" + output.Trim());
     }
 
-    // Backslashes before a quote, the closing one included, are doubled so the command line hands the value on unchanged.
-    private static string Q(string s) => "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+    private static string Q(string s) => ProcessRunner.Quote(s);
     private static string Php(string s) => "'" + s.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
     private static string Yaml(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 

@@ -71,7 +71,7 @@ public sealed class DatabaseAdmin
     {
         // --batch makes the output plain columns (for SHOW/SELECT against
         // information_schema); --skip-column-names drops the header row.
-        string args = $"-u root -h 127.0.0.1 -P {server.Port} --protocol=TCP --batch --skip-column-names -e \"{Regex.Replace(sql, @"(\\*)""", @"$1$1\""")}\"";
+        string args = $"-u root -h 127.0.0.1 -P {server.Port} --protocol=TCP --batch --skip-column-names -e {ProcessRunner.Quote(sql)}";
         // Runs with a two-minute timeout; a nonzero exit code throws with the client's output, so
         // callers never see a partial result as success.
         var (code, out_) = await ProcessRunner.RunAsync(ClientExe(server), args,
