@@ -233,7 +233,7 @@ public sealed class ServiceItemViewModel : ObservableObject
 
         // phpMyAdmin is reached through the site registered under this fixed domain, not through
         // its install folder.
-        var site = _ctx.Store.State.Sites.FirstOrDefault(s => s.Domain == "phpmyadmin.localhost");
+        var site = _ctx.Store.State.Sites.FirstOrDefault(s => s.Domain == PhpMyAdminHandler.SiteDomain);
         if (site == null)
         {
             Ui.Info("Install a web server and PHP, then reinstall phpMyAdmin (or add a site pointing at its folder).");

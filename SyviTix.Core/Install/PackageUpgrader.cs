@@ -157,7 +157,7 @@ public sealed class PackageUpgrader(SynContext ctx)
     /// <summary>A phpMyAdmin vhost points at its files; give it to the new version if it still pointed at the old one.</summary>
     private async Task RepointPhpMyAdminSiteAsync(InstalledPackage old, InstalledPackage pkg)
     {
-        var site = ctx.Store.State.Sites.FirstOrDefault(s => s.Domain == "phpmyadmin.localhost");
+        var site = ctx.Store.State.Sites.FirstOrDefault(s => s.Domain == PhpMyAdminHandler.SiteDomain);
         if (site is null || !site.DocumentRoot.Equals(old.InstallPath, StringComparison.OrdinalIgnoreCase)) return;
 
         site.DocumentRoot = pkg.InstallPath;
